@@ -44,7 +44,7 @@ namespace GALLANIX.WebServer.Controllers
             base.WebSessionInfo.GetLoggedInUserInfo(out _, out int loggedInUserId, out _);
             LoggedInUserId = loggedInUserId;
             dbCtx = new CVCloudDBContext(provider);
-            handler = new CVWebHandlerBilling();
+            handler = new CVWebHandlerBilling(dbCtx);
         }
 
         private void throwUnauthorizedException()
@@ -56,10 +56,10 @@ namespace GALLANIX.WebServer.Controllers
 
         /// <summary>
         /// Walks the components in the order they were returned and, for each one, checks every
-        /// requested name against it case-insensitively. The first component whose name matches any
-        /// requested name decides the result, and no later component is looked at. Only a value of
-        /// exactly "1" grants access. So if the first matching component is Billing.Admin with "0",
-        /// the result is false even when a later Billing.Manage component holds "1". An empty
+        /// requested name against it case-insensitively. Any component whose name matches a
+        /// requested name grants access when its value is exactly "1"; a matching component with
+        /// another value does not end the walk. So if Billing.Admin holds "0" and a later
+        /// Billing.Manage component holds "1", a request for either gives true. An empty
         /// component list or an empty names array gives false.
         /// </summary>
         private bool userHasBillingFeatureAccess(List<Components> components, params string[] names)
@@ -68,11 +68,12 @@ namespace GALLANIX.WebServer.Controllers
             {
                 foreach (string name in names)
                 {
-                    if (name.Equals(component.name, StringComparison.OrdinalIgnoreCase))
+                    if (name.Equals(component.name, StringComparison.OrdinalIgnoreCase)
+                        && component.value.Equals("1"))
                     {
                         // The comparison is ordinal and case-sensitive on the value, so " 1" or
                         // "true" counts as no access.
-                        return component.value.Equals("1");
+                        return true;
                     }
                 }
             }
@@ -83,7 +84,7 @@ namespace GALLANIX.WebServer.Controllers
         /// Maps the user's strongest billing feature to a capability id and returns the client
         /// groups the user holds that capability on. Admin is tried before Manage, and Manage
         /// before View, so a user with several features gets the broadest one. Each probe goes
-        /// through userHasBillingFeatureAccess, so its first-match rule applies to every step.
+        /// through userHasBillingFeatureAccess, so a feature counts only where it holds "1".
         /// </summary>
         private string getClientGroups(List<Components> components)
         {
