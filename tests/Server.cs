@@ -31,14 +31,14 @@ namespace GALLANIX.WebServer.Tests
         }
 
         /// <summary>
-        /// Sends the request with the user's Authtoken, checks its status and returns its JSON body.
+        /// Sends the request with the user's Authtoken and the body as it is or as JSON, checks its status and returns its JSON body.
         /// </summary>
         public async Task<JsonElement> Call(string user, string method, string url, object body = null,
             HttpStatusCode status = HttpStatusCode.OK)
         {
             using var request = new HttpRequestMessage(new HttpMethod(method), url)
             {
-                Content = body == null ? null : JsonContent.Create(body)
+                Content = body as HttpContent ?? (body == null ? null : JsonContent.Create(body))
             };
             request.Headers.Add("Authtoken", user);
             request.Headers.Add("Accept", "application/json");
