@@ -68,12 +68,11 @@ namespace GALLANIX.WebServer.Services
         public string GetEntitiesWithPermission(int capabilityId, EntityType entityType)
         {
             var context = new HttpContextAccessor().HttpContext;
-            new WebSessionInfo(context.RequestServices, context.Request.Headers["Authtoken"])
-                .GetLoggedInUserInfo(out _, out int userId, out _);
+            string authToken = context.Request.Headers["Authtoken"];
             return (string)new CVCloudDBContext(context.RequestServices).Query(
-                "SELECT group_concat(groupId) AS groups FROM (SELECT groupId FROM SecurityAssociation" +
-                " WHERE userId = @userId AND capabilityId = @capabilityId ORDER BY groupId)",
-                new { userId, capabilityId })[0]["groups"] ?? "";
+                "SELECT group_concat(groupId) AS groups FROM (SELECT s.groupId FROM SecurityAssociation s" +
+                " JOIN User u ON u.id = s.userId WHERE u.token = @authToken AND s.capabilityId = @capabilityId" +
+                " ORDER BY s.groupId)", new { authToken, capabilityId })[0]["groups"] ?? "";
         }
     }
 }
